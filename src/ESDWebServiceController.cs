@@ -97,7 +97,7 @@ namespace JiwaWebservice
 
             MemoryStream stream = new MemoryStream(new UTF8Encoding().GetBytes(jsonString));
             stream.Position = 0;
-            return WebOperationContext.Current.CreateStreamResponse(stream, ESDWebServiceConstants.ESD_ENDPOINT_CONTENT_TYPE_JSON);
+            return GZipMessageEncodingBindingElement.createRawResponseMessage(stream.ToArray(), ESDWebServiceConstants.ESD_ENDPOINT_CONTENT_TYPE_JSON);
         }
 
         // check UI login details

@@ -12,7 +12,7 @@ namespace JiwaWebservice
         public static void startApp()
         {
             System.Console.WriteLine(DateTime.Now.ToString(ESDWebServiceSettings.WEBSERVICE_DATE_LOG_FORMAT) + " Creating ESD Web Service");
-            WebServiceHost webServiceHost = null;
+            ServiceHost webServiceHost = null;
             try
             {
                 // check for existing database file first. if not found attempt to create a new one
@@ -40,7 +40,7 @@ namespace JiwaWebservice
                 Type serviceType = typeof(JiwaWebservice.ESDWebServiceController);
                 Type serviceTypeUI = typeof(JiwaWebservice.ESDWebServiceUIController);
 
-                webServiceHost = new WebServiceHost(serviceType, new Uri[] { baseAddress });
+                webServiceHost = new ServiceHost(serviceType, new Uri[] { baseAddress });
 
                 webServiceHost
                     .AddServiceEndpoint(typeof(IESDWebServiceEndPoints), getWebserviceBinding(), ESDWebServiceSettings.WEBSERVICE_URL_DIRECTORY)
