@@ -11,7 +11,7 @@ using Xunit;
 namespace JiwaWebservice.Tests
 {
     // Starts the service as its host does, from no settings database, and the SQL Server stand-in
-    // with the sample Jiwa databases; puts back a settings database that was there before.
+    // with the sample Jiwa databases; leaves the settings database as it was before.
     public class ServiceFixture : IDisposable
     {
         public const string STAND_IN_HOST = "127.0.0.1,14330";
@@ -33,11 +33,8 @@ namespace JiwaWebservice.Tests
 
         public void Dispose()
         {
-            if (File.Exists(savedDatabase))
-            {
-                File.Delete(ESDWebServiceSettings.LOCALDBFOLDERPATH);
-                File.Move(savedDatabase, ESDWebServiceSettings.LOCALDBFOLDERPATH);
-            }
+            File.Delete(ESDWebServiceSettings.LOCALDBFOLDERPATH);
+            if (File.Exists(savedDatabase)) File.Move(savedDatabase, ESDWebServiceSettings.LOCALDBFOLDERPATH);
         }
 
         // sends a request to the service, returning its response whatever its status, or null when nothing answers
