@@ -24,6 +24,7 @@ namespace SqlServerStandIn
         const byte TYPE_INTN = 0x26, TYPE_FLTN = 0x6D, TYPE_NVARCHAR = 0xE7;
         const ushort DONE_ERROR = 0x02, DONE_COUNT = 0x10;
         const int MAX_PACKET_DATA = 4088;
+        const string SERVER_NAME = "SqlServerStandIn";
 
         public static void Main(string[] args)
         {
@@ -144,13 +145,12 @@ namespace SqlServerStandIn
             writeBVarChar(writer, databaseName);
             writeBVarChar(writer, "");
 
-            string serverName = "SqlServerStandIn";
             writer.Write(TOKEN_LOGINACK);
-            writer.Write((ushort)(10 + 2 * serverName.Length));
+            writer.Write((ushort)(10 + 2 * SERVER_NAME.Length));
             writer.Write((byte)1);
             // the client's TDS version, written most significant byte first
             writer.Write(message.Skip(4).Take(4).Reverse().ToArray());
-            writeBVarChar(writer, serverName);
+            writeBVarChar(writer, SERVER_NAME);
             writer.Write(new byte[] { 1, 0, 0, 0 });
             writeDone(writer, 0, 0);
             send(stream, reply.ToArray());
@@ -240,15 +240,14 @@ namespace SqlServerStandIn
 
         static void writeError(BinaryWriter writer, int number, string text)
         {
-            string serverName = "SqlServerStandIn";
             writer.Write(TOKEN_ERROR);
-            writer.Write((ushort)(4 + 1 + 1 + 2 + 2 * text.Length + 1 + 2 * serverName.Length + 1 + 4));
+            writer.Write((ushort)(4 + 1 + 1 + 2 + 2 * text.Length + 1 + 2 * SERVER_NAME.Length + 1 + 4));
             writer.Write(number);
             writer.Write((byte)1);
             writer.Write((byte)16);
             writer.Write((ushort)text.Length);
             writer.Write(Encoding.Unicode.GetBytes(text));
-            writeBVarChar(writer, serverName);
+            writeBVarChar(writer, SERVER_NAME);
             writeBVarChar(writer, "");
             writer.Write(1);
             writeDone(writer, DONE_ERROR, 0);
