@@ -302,6 +302,8 @@ namespace JiwaWebservice
             Stream fileResult;
             try
             {
+                // Only a file inside the ui-assets folder is served.
+                if (!Path.GetFullPath(ServicePath).StartsWith(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/ui-assets/"))) { throw new EndpointNotFoundException(); }
                 fileResult = File.OpenRead(ServicePath);
             }
             catch (Exception)

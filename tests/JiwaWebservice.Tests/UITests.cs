@@ -70,6 +70,8 @@ namespace JiwaWebservice.Tests
             Assert.Equal("text/css", response.ContentType);
             Assert.Contains(".sub_container", ServiceFixture.body(response));
             Assert.Equal(HttpStatusCode.NotFound, ServiceFixture.request("ui/assets/missing.css").StatusCode);
+            // a name that leads out of ui-assets, here to the config file beside it
+            Assert.Equal(HttpStatusCode.NotFound, ServiceFixture.request("ui/assets/.%255C.%252FJiwaWebservice.exe.config").StatusCode);
         }
     }
 }
