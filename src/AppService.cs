@@ -72,9 +72,11 @@ namespace JiwaWebservice
 				// Startup the webservice
 				ESDWebServiceRunner.startApp();
 			}
-			catch (Exception)
+			catch (Exception startErr)
 			{
-				
+				// The start fails and says why, rather than reporting a service that serves nothing.
+				Console.WriteLine("ESD Web Service could not be started due to an error: " + startErr.Message);
+				throw;
 			}
         }
         

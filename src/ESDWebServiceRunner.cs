@@ -66,6 +66,7 @@ namespace JiwaWebservice
             }
             catch (Exception hostErr)
             {
+                if (webServiceHost != null) { webServiceHost.Abort(); }
                 webServiceHost = null;
                 System.Console.WriteLine(DateTime.Now.ToString(ESDWebServiceSettings.WEBSERVICE_DATE_LOG_FORMAT) + " ESD Web Service could not be started due to an error: " + hostErr.Message);
                 // wait for an input to quit and close service

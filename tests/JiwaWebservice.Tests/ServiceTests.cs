@@ -1,3 +1,5 @@
+using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Net;
 using JiwaWebservice;
@@ -21,6 +23,33 @@ namespace JiwaWebservice.Tests
             Assert.True(service.databaseCreated);
             Assert.Equal("admin", ESDWebServiceSettings.WEBSERVICE_LOGIN_USER_NAME);
             Assert.Equal(1, (int)ServiceFixture.json("esd/getWebserviceStatus")["resultStatus"]);
+        }
+
+        [Fact]
+        public void startFailsWhenTheLogDateFormatIsInvalid()
+        {
+            string logDateFormat = ESDWebServiceSettings.WEBSERVICE_DATE_LOG_FORMAT;
+            storeLogDateFormat("Q");
+            try
+            {
+                Assert.Throws<FormatException>(() => new AppService().debugOnStart(new string[0]));
+            }
+            finally
+            {
+                storeLogDateFormat(logDateFormat);
+                ESDWebServiceSettings.loadWebServiceSettings();
+            }
+        }
+
+        private static void storeLogDateFormat(string format)
+        {
+            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH))
+            {
+                connection.Open();
+                SQLiteCommand command = new SQLiteCommand("UPDATE settings SET WebServiceLogDateFormat = ?", connection);
+                command.Parameters.AddWithValue("@format", format);
+                command.ExecuteNonQuery();
+            }
         }
 
         [Fact]
