@@ -117,7 +117,7 @@ namespace JiwaWebservice
     {
         public override WebContentFormat GetMessageFormatForContentType(string contentType)
         {
-            if (contentType == "text/plain")
+            if (contentType.Trim().ToLower().StartsWith("text/plain"))
             {
                 return WebContentFormat.Raw;
             }

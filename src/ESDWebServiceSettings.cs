@@ -205,10 +205,10 @@ namespace JiwaWebservice
                 {
                     SQLiteCommand command = new SQLiteCommand(connection);
                     // The "?" placeholders are bound by position in the order parameters are
-                    // added, not by their names. The two password columns are appended only when a
+                    // added, not by their names. The three password columns are appended only when a
                     // non-blank value is given, so a blank password leaves the stored one
-                    // unchanged. WebServicePass and the WebServiceJiwa columns are never written
-                    // here. The statement has no WHERE clause and updates every row.
+                    // unchanged. The WebServiceJiwa columns are never written here. The statement
+                    // has no WHERE clause and updates every row.
                     command.CommandText = @"UPDATE settings
                          SET WebServicePort = ?,
                             WebServiceURL = ?,
@@ -221,6 +221,7 @@ namespace JiwaWebservice
                             JiwaDB2Host = ?,
                             JiwaDB2SchemaName = ?,
 					        JiwaDB2UserName = ?"
+                    + (!String.IsNullOrWhiteSpace(password) ? ",WebServicePass =? " : "")
                     + (!String.IsNullOrWhiteSpace(jiwaDB1UserPW) ? ",JiwaDB1UserPW =? " : "")
                     + (!String.IsNullOrWhiteSpace(jiwaDB2UserPW) ? ",JiwaDB2UserPW =? " : "");
 
@@ -235,10 +236,11 @@ namespace JiwaWebservice
                     command.Parameters.AddWithValue("@param9", jiwaDB2Host);
                     command.Parameters.AddWithValue("@param10", jiwaDB2SchemaName);
                     command.Parameters.AddWithValue("@param11", jiwaDB2UserName);
-                    // The parameter order must match the SQL above. When only the DB2 password is
-                    // given, it takes the name @param12.
+                    // The parameter order must match the SQL above; the given passwords take the
+                    // names from @param12 on.
                     int param = 12;
-                    if (!String.IsNullOrWhiteSpace(jiwaDB1UserPW)) { command.Parameters.AddWithValue("@param12", jiwaDB1UserPW); param++; }
+                    if (!String.IsNullOrWhiteSpace(password)) { command.Parameters.AddWithValue("@param12", password); param++; }
+                    if (!String.IsNullOrWhiteSpace(jiwaDB1UserPW)) { command.Parameters.AddWithValue("@param" + param.ToString(), jiwaDB1UserPW); param++; }
                     if (!String.IsNullOrWhiteSpace(jiwaDB2UserPW)) { command.Parameters.AddWithValue("@param" + param.ToString(), jiwaDB2UserPW); }
 
                     rowsAffected = command.ExecuteNonQuery();

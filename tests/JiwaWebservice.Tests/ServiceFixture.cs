@@ -38,7 +38,7 @@ namespace JiwaWebservice.Tests
         }
 
         // sends a request to the service, returning its response whatever its status, or null when nothing answers
-        public static HttpWebResponse request(string path, string authorization = null, string cookie = null, string form = null)
+        public static HttpWebResponse request(string path, string authorization = null, string cookie = null, string form = null, string contentType = "application/x-www-form-urlencoded")
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ESDWebServiceSettings.WEBSERVICE_URL + ":" + ESDWebServiceSettings.WEBSERVICE_PORT + "/" + path);
             if (authorization != null) request.Headers[HttpRequestHeader.Authorization] = authorization;
@@ -47,7 +47,7 @@ namespace JiwaWebservice.Tests
             {
                 byte[] body = Encoding.UTF8.GetBytes(form);
                 request.Method = "POST";
-                request.ContentType = "application/x-www-form-urlencoded";
+                request.ContentType = contentType;
                 request.GetRequestStream().Write(body, 0, body.Length);
             }
             try
@@ -70,9 +70,9 @@ namespace JiwaWebservice.Tests
             }
         }
 
-        public static JObject json(string path, string authorization = null, string cookie = null, string form = null)
+        public static JObject json(string path, string authorization = null, string cookie = null, string form = null, string contentType = "application/x-www-form-urlencoded")
         {
-            HttpWebResponse response = request(path, authorization, cookie, form);
+            HttpWebResponse response = request(path, authorization, cookie, form, contentType);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.StartsWith("application/json", response.ContentType);
             return JObject.Parse(body(response));

@@ -12,9 +12,9 @@ namespace JiwaWebservice.Tests
 
         public UITests(ServiceFixture service) { }
 
-        private static string settingsForm(string port, string logDateFormat, string db1Host)
+        private static string settingsForm(string port, string logDateFormat, string db1Host, string password = "")
         {
-            return "host_url=http%3A%2F%2Flocalhost&host_port=" + port + "&user_name=admin&password=&require_authentication=N&log_date_format=" + WebUtility.UrlEncode(logDateFormat)
+            return "host_url=http%3A%2F%2Flocalhost&host_port=" + port + "&user_name=admin&password=" + password + "&require_authentication=N&log_date_format=" + WebUtility.UrlEncode(logDateFormat)
                 + "&jiwa_db1_host=" + db1Host + "&jiwa_db1_schema_name=&jiwa_db1_user_name=&jiwa_db1_user_pw=&jiwa_db2_host=&jiwa_db2_schema_name=&jiwa_db2_user_name=&jiwa_db2_user_pw=";
         }
 
@@ -56,6 +56,11 @@ namespace JiwaWebservice.Tests
 
                 Assert.Contains("Port Number", (string)ServiceFixture.json("ui/saveUISettings", cookie: SESSION_COOKIE, form: settingsForm("abc", "dd", "sqlhost2"))["message"]);
                 Assert.Equal("sqlhost1", storedSetting("JiwaDB1Host"));
+
+                // a new login password is stored, and a text body with a charset is read as a form too
+                Assert.Equal("Settings successfully updated.", (string)ServiceFixture.json("ui/saveUISettings", cookie: SESSION_COOKIE, form: settingsForm("8081", "yyyy-MM-dd HH:mm", "sqlhost1", "changed"), contentType: "text/plain; charset=UTF-8")["message"]);
+                Assert.Equal("changed", storedSetting("WebServicePass"));
+                Assert.Equal(1, (int)ServiceFixture.json("ui/saveUISettings", cookie: ESDWebServiceSettings.WEB_SERVICE_COOKIE_NAME + "=" + ServiceFixture.basicCredentials("admin", "changed"), form: settingsForm("8081", logDateFormat, "", "admin"))["resultStatus"]);
             }
             finally
             {
