@@ -88,7 +88,9 @@ namespace JiwaWebservice
                 JsonSerializer serializer = new JsonSerializer();
                 serializer.NullValueHandling = NullValueHandling.Ignore;
                 serializer.MissingMemberHandling = MissingMemberHandling.Ignore;
-                jsonString = JsonConvert.SerializeObject(esDocument);
+                StringWriter writer = new StringWriter();
+                serializer.Serialize(writer, esDocument);
+                jsonString = writer.ToString();
             }
             catch (Exception)
             {
@@ -117,7 +119,7 @@ namespace JiwaWebservice
                 wsResponse.resultStatus = ESDWebServiceConstants.ESD_NETWORK_ERROR_NOT_AUTHORIZED;
             }
 
-            ESDWebServiceConstants.outputConsoleMessage(ESDWebServiceConstants.ESD_NETWORK_CONSOLE_SERVICE_ESD_REQUEST_TEST_WEBSERVICE, ESDWebServiceConstants.ESD_NETWORK_CONSOLE_SERVICE_FINISH, wsResponse.message);
+            ESDWebServiceConstants.outputConsoleMessage(ESDWebServiceConstants.ESD_UI_CONSOLE_SERVICE_ESD_REQUEST_UI_LOGIN_ATTEMPT, ESDWebServiceConstants.ESD_NETWORK_CONSOLE_SERVICE_FINISH, wsResponse.message);
             return serializeESDocument(wsResponse);
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Data.SQLite;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Web;
@@ -21,7 +22,7 @@ namespace JiwaWebservice
         public static readonly string WEBSERVICE_URL_DIRECTORY = "esd";
         public static readonly string WEBSERVICE_UI_URL_DIRECTORY = "ui";
         public const string WEB_SERVICE_COOKIE_NAME = "jiwaa";
-        public static string WEBSERVICE_DATE_LOG_FORMAT = "dd/MM/yyyy hh:mm:ss";
+        public static string WEBSERVICE_DATE_LOG_FORMAT = "dd/MM/yyyy HH:mm:ss";
 
         public static string WEB_SERVICE_JIWA_URL_DOMAIN = "";
         public static string WEB_SERVICE_JIWA_URL_PROTOCOL = "https://";
@@ -99,6 +100,7 @@ namespace JiwaWebservice
                 SQLiteConnection connection = new SQLiteConnection("Data Source=" + LOCALDBFOLDERPATH);
                 connection.Open();
 
+                SQLiteDataReader dataReader = null;
                 try
                 {
                     SQLiteCommand command = new SQLiteCommand(connection);
@@ -123,7 +125,7 @@ namespace JiwaWebservice
                         FROM settings 
                         LIMIT 1";
 
-                    SQLiteDataReader dataReader = command.ExecuteReader();
+                    dataReader = command.ExecuteReader();
 
                     if (dataReader.Read())
                     {
@@ -155,12 +157,12 @@ namespace JiwaWebservice
                         if (dataReader["WebServiceJiwaURL"].ToString().ToLower().StartsWith("http://"))
                         {
                             WEB_SERVICE_JIWA_URL_PROTOCOL = "http://";
-                            WEB_SERVICE_JIWA_URL_DOMAIN = dataReader["WebServiceJiwaURL"].ToString().Replace("http://", "");
+                            WEB_SERVICE_JIWA_URL_DOMAIN = Regex.Replace(dataReader["WebServiceJiwaURL"].ToString(), "http://", "", RegexOptions.IgnoreCase);
                         }
                         else
                         {
                             WEB_SERVICE_JIWA_URL_PROTOCOL = "https://";
-                            WEB_SERVICE_JIWA_URL_DOMAIN = dataReader["WebServiceJiwaURL"].ToString().Replace("https://", "");
+                            WEB_SERVICE_JIWA_URL_DOMAIN = Regex.Replace(dataReader["WebServiceJiwaURL"].ToString(), "https://", "", RegexOptions.IgnoreCase);
                         }
 
                         loadedData = true;
@@ -178,6 +180,8 @@ namespace JiwaWebservice
                 }
                 finally 
                 {
+                    // A reader left open by an error would keep the database locked for later saves.
+                    if (dataReader != null) { dataReader.Close(); }
                     connection.Close();
                 }                
             }

@@ -17,4 +17,4 @@ CREATE TABLE settings (
     JiwaDB2UserName TEXT NOT NULL,
     JiwaDB2UserPW TEXT NOT NULL
 );
-INSERT INTO settings VALUES (8081, 'http://localhost', 'admin', 'admin', 'N', 'dd/MM/yyyy hh:mm:ss', '', '', '', '', '', '', '', '', '', '', '');
+INSERT INTO settings VALUES (8081, 'http://localhost', 'admin', 'admin', 'N', 'dd/MM/yyyy HH:mm:ss', '', '', '', '', '', '', '', '', '', '', '');
