@@ -36,9 +36,9 @@ namespace JiwaWebservice
             String[] cookies = cookieHeader.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (String cookie in cookies)
             {
-                if (cookie.Trim().ToUpper().StartsWith("jiwaa".ToUpper()) && cookie.Trim().Length > "jiwaa".Length)
+                if (cookie.Trim().ToUpper().StartsWith(ESDWebServiceSettings.WEB_SERVICE_COOKIE_NAME.ToUpper()) && cookie.Trim().Length > ESDWebServiceSettings.WEB_SERVICE_COOKIE_NAME.Length)
                 {
-                    base64EncodedUserCredentials = cookie.Trim().Substring("jiwaa".Length+1).Trim();
+                    base64EncodedUserCredentials = cookie.Trim().Substring(ESDWebServiceSettings.WEB_SERVICE_COOKIE_NAME.Length+1).Trim();
                 }
             }
 
