@@ -80,9 +80,9 @@ namespace JiwaWebservice
         {
             // create a basic http binding
             WebHttpBinding wsBinding = new System.ServiceModel.WebHttpBinding();
-            wsBinding.MaxReceivedMessageSize = 2147483647; // MAX BIG-ENDIAN INT SIZE
+            wsBinding.MaxReceivedMessageSize = Int32.MaxValue; // MAX BIG-ENDIAN INT SIZE
             wsBinding.MaxBufferSize = Int32.MaxValue; // MAX BIG-ENDIAN INT SIZE
-            wsBinding.MaxBufferPoolSize = 2147483647; // MAX BIG-ENDIAN INT SIZE
+            wsBinding.MaxBufferPoolSize = Int32.MaxValue; // MAX BIG-ENDIAN INT SIZE
             wsBinding.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
             wsBinding.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
             wsBinding.ReaderQuotas.MaxBytesPerRead = Int32.MaxValue;
@@ -102,8 +102,8 @@ namespace JiwaWebservice
                 }
                 else if (customwsBinding.Elements[i] is TransportBindingElement)
                 {
-                    ((TransportBindingElement)customwsBinding.Elements[i]).MaxReceivedMessageSize = 2147483647; // MAX BIG-ENDIAN INT SIZE
-                    ((TransportBindingElement)customwsBinding.Elements[i]).MaxBufferPoolSize = 2147483647; // MAX BIG-ENDIAN INT SIZE
+                    ((TransportBindingElement)customwsBinding.Elements[i]).MaxReceivedMessageSize = Int32.MaxValue; // MAX BIG-ENDIAN INT SIZE
+                    ((TransportBindingElement)customwsBinding.Elements[i]).MaxBufferPoolSize = Int32.MaxValue; // MAX BIG-ENDIAN INT SIZE
                 }
             }
             return customwsBinding;
