@@ -16,7 +16,7 @@ namespace JiwaWebservice
             try
             {
                 // check for existing database file first. if not found attempt to create a new one
-                if (!File.Exists(ESDWebServiceSettings.LOCALDBFOLDERPATH))
+                if (!File.Exists(ESDWebServiceSettings.LOCALDBFILEPATH))
                 {
                     System.Console.WriteLine("Database doesn't exist, creating database");
                     if (ESDWebServiceSettings.createWebServiceDatabase())

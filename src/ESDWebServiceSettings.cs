@@ -35,8 +35,8 @@ namespace JiwaWebservice
         /// <summary>
         /// A "/" is appended to the Windows folder path, and Windows accepts the mixed separators.
         /// </summary>
-        public static readonly string LOCALDBFOLDERPATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/SyviRa/JiwaWebservice/app.db3";
-        public static readonly string LOCALDBFOLDERPATH_TEMPLATE = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/SyviRa/JiwaWebservice/app-jiwa_template.db3";
+        public static readonly string LOCALDBFILEPATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/SyviRa/JiwaWebservice/app.db3";
+        public static readonly string LOCALDBFILEPATH_TEMPLATE = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/SyviRa/JiwaWebservice/app-jiwa_template.db3";
 
         #region Private static Properties
 
@@ -94,10 +94,10 @@ namespace JiwaWebservice
         {
             bool loadedData = false;
 
-            Console.WriteLine("Loading application settings from its database at: " + LOCALDBFOLDERPATH);
+            Console.WriteLine("Loading application settings from its database at: " + LOCALDBFILEPATH);
             try
             {
-                SQLiteConnection connection = new SQLiteConnection("Data Source=" + LOCALDBFOLDERPATH);
+                SQLiteConnection connection = new SQLiteConnection("Data Source=" + LOCALDBFILEPATH);
                 connection.Open();
 
                 SQLiteDataReader dataReader = null;
@@ -199,10 +199,10 @@ namespace JiwaWebservice
             ESDocument esdDocument = new ESDocument(ESDConstants.ESD_STATUS_ERROR, ESDWebServiceConstants.getESDocumentMessage(ESDWebServiceConstants.ESDOCUMENT_MESSAGE_DEFAULT_ERROR, ESDConstants.ESD_STATUS_ERROR));
             int rowsAffected = 0;
 
-            Console.WriteLine("Saving application settings from its database at: " + LOCALDBFOLDERPATH);
+            Console.WriteLine("Saving application settings from its database at: " + LOCALDBFILEPATH);
             try
             {
-                SQLiteConnection connection = new SQLiteConnection("Data Source=" + LOCALDBFOLDERPATH);
+                SQLiteConnection connection = new SQLiteConnection("Data Source=" + LOCALDBFILEPATH);
                 connection.Open();
 
                 try
@@ -307,7 +307,7 @@ namespace JiwaWebservice
                 // File.Copy without overwrite throws when app.db3 already exists, so an existing
                 // database is never replaced and false is returned. A missing template or folder
                 // also returns false.
-                System.IO.File.Copy(LOCALDBFOLDERPATH_TEMPLATE, LOCALDBFOLDERPATH);
+                System.IO.File.Copy(LOCALDBFILEPATH_TEMPLATE, LOCALDBFILEPATH);
                 return true;
             }
             catch

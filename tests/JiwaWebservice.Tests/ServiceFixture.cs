@@ -16,25 +16,25 @@ namespace JiwaWebservice.Tests
     {
         public const string STAND_IN_HOST = "127.0.0.1,14330";
         public readonly bool databaseCreated;
-        private readonly string savedDatabase = ESDWebServiceSettings.LOCALDBFOLDERPATH + ".before-tests";
+        private readonly string savedDatabase = ESDWebServiceSettings.LOCALDBFILEPATH + ".before-tests";
 
         public ServiceFixture()
         {
-            if (File.Exists(ESDWebServiceSettings.LOCALDBFOLDERPATH)) File.Move(ESDWebServiceSettings.LOCALDBFOLDERPATH, savedDatabase);
+            if (File.Exists(ESDWebServiceSettings.LOCALDBFILEPATH)) File.Move(ESDWebServiceSettings.LOCALDBFILEPATH, savedDatabase);
             SqlServerStandIn.Program.start(14330, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/SqlServerStandIn/data"));
             new Thread(() => new AppService().debugOnStart(new string[0])) { IsBackground = true }.Start();
             for (int attempt = 0; attempt < 100 && !databaseCreated; attempt++)
             {
                 Thread.Sleep(200);
-                databaseCreated = File.Exists(ESDWebServiceSettings.LOCALDBFOLDERPATH);
+                databaseCreated = File.Exists(ESDWebServiceSettings.LOCALDBFILEPATH);
             }
             for (int attempt = 0; attempt < 100 && request("esd/getWebserviceStatus") == null; attempt++) Thread.Sleep(200);
         }
 
         public void Dispose()
         {
-            File.Delete(ESDWebServiceSettings.LOCALDBFOLDERPATH);
-            if (File.Exists(savedDatabase)) File.Move(savedDatabase, ESDWebServiceSettings.LOCALDBFOLDERPATH);
+            File.Delete(ESDWebServiceSettings.LOCALDBFILEPATH);
+            if (File.Exists(savedDatabase)) File.Move(savedDatabase, ESDWebServiceSettings.LOCALDBFILEPATH);
         }
 
         // sends a request to the service, returning its response whatever its status, or null when nothing answers

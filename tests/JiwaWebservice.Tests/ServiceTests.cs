@@ -43,7 +43,7 @@ namespace JiwaWebservice.Tests
 
         private static void storeLogDateFormat(string format)
         {
-            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH))
+            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFILEPATH))
             {
                 connection.Open();
                 SQLiteCommand command = new SQLiteCommand("UPDATE settings SET WebServiceLogDateFormat = ?", connection);

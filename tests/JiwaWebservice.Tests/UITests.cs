@@ -20,7 +20,7 @@ namespace JiwaWebservice.Tests
 
         private static string storedSetting(string column)
         {
-            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH))
+            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFILEPATH))
             {
                 connection.Open();
                 return (string)new SQLiteCommand("SELECT " + column + " FROM settings", connection).ExecuteScalar();
