@@ -97,9 +97,7 @@ namespace JiwaWebservice
                 jsonString = ESDWebServiceConstants.ESD_ENDPOINT_FAILURE_JSON;
             }
 
-            MemoryStream stream = new MemoryStream(new UTF8Encoding().GetBytes(jsonString));
-            stream.Position = 0;
-            return GZipMessageEncodingBindingElement.createRawResponseMessage(stream.ToArray(), ESDWebServiceConstants.ESD_ENDPOINT_CONTENT_TYPE_JSON);
+            return GZipMessageEncodingBindingElement.createRawResponseMessage(new UTF8Encoding().GetBytes(jsonString), ESDWebServiceConstants.ESD_ENDPOINT_CONTENT_TYPE_JSON);
         }
 
         // check UI login details
