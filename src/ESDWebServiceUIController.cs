@@ -298,13 +298,13 @@ namespace JiwaWebservice
             
             WebOperationContext.Current.OutgoingResponse.Headers[HttpResponseHeader.ContentEncoding] = "gzip";
 
-            String ServicePath = AppDomain.CurrentDomain.BaseDirectory+"/ui-assets/"+fileName.Replace("..","").Replace("//","").Replace("\\","");
+            String assetFilePath = AppDomain.CurrentDomain.BaseDirectory+"/ui-assets/"+fileName.Replace("..","").Replace("//","").Replace("\\","");
             Stream fileResult;
             try
             {
                 // Only a file inside the ui-assets folder is served.
-                if (!Path.GetFullPath(ServicePath).StartsWith(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/ui-assets/"))) { throw new EndpointNotFoundException(); }
-                fileResult = File.OpenRead(ServicePath);
+                if (!Path.GetFullPath(assetFilePath).StartsWith(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/ui-assets/"))) { throw new EndpointNotFoundException(); }
+                fileResult = File.OpenRead(assetFilePath);
             }
             catch (Exception)
             {
