@@ -214,7 +214,7 @@ namespace JiwaWebservice
 
         /**
          *
-         * This function saves the settings into the settings.ini file.
+         * This function saves the settings into the settings database.
          *
          */
         public static ESDocument saveUISettings(Stream requestBody)
@@ -254,7 +254,7 @@ namespace JiwaWebservice
                     return result; 
                 }
 
-                //Save the settings to the settings.ini file.
+                //Save the settings to the settings database.
                 result = ESDWebServiceSettings.saveWebServiceSettings(
                              host_url,
                              host_port,
